@@ -22,7 +22,6 @@ namespace AgentApp
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(7F, 15F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-            this.AutoSize = true;
             this.ClientSize = new System.Drawing.Size(1264, 1008);
             this.ControlBox = false;
             this.Icon = (System.Drawing.Icon)resources.GetObject("$this.Icon");

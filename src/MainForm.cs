@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Net.Http;
+using System.Configuration;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Management;
@@ -56,9 +57,9 @@ namespace AgentApp
         /// </summary>
         private int pingGoogleInterval = 60000;
         /// <summary>
-        /// Internet status rests only on ICMP replies from this one address.
+        /// Internet status rests only on ICMP replies from this one address, set in App.config.
         /// </summary>
-        private string ipAddressGoogle = "8.8.8.8";
+        private string ipAddressGoogle = ConfigurationManager.AppSettings["InternetCheckAddress"];
 
         private static ILog log = LogManager.GetLogger(typeof(MainForm));
 
@@ -99,6 +100,7 @@ namespace AgentApp
         private Ping ping = new Ping();
         public MainForm(SettingsManager manager)
         {
+            InitializeComponent();
             // Configured first so the Debug calls in the initializers below are written.
             log4net.Config.XmlConfigurator.Configure(new System.IO.FileInfo("log4net.config"));
             this.setManager = manager;
@@ -198,7 +200,12 @@ namespace AgentApp
             this.menuItemSettings.Click += (sender, e) => FileMenuSettingsClicked();
             fileMenuItem.DropDownItems.Add(menuItemSettings);
 
-
+            /// application menu logout
+            ToolStripMenuItem menuItemLogout = new System.Windows.Forms.ToolStripMenuItem();
+            menuItemLogout.Name = "logout";
+            menuItemLogout.Text = "Logout";
+            menuItemLogout.Click += (sender, e) => FileMenuLogoutClicked();
+            fileMenuItem.DropDownItems.Add(menuItemLogout);
 
             /// application menu exit
             this.menuItemExit = new System.Windows.Forms.ToolStripMenuItem();
@@ -638,10 +645,10 @@ namespace AgentApp
                             consecutiveFailures = 0;
                         }
                     }
-                    // 0 is the chart's marker for a miss, so a successful reply with a
-                    // RoundtripTime of 0 ms is drawn as a miss too. Replies are bounded by the
-                    // 2000 ms timeout, so the int.Parse in UpdatePingLatencySafe cannot overflow.
-                    long currentLatency = pingResult ? pingReply.RoundtripTime : 0;
+                    // 0 is the chart's marker for a miss, so a successful reply under 1 ms is
+                    // drawn as 1 ms. Replies are bounded by the 2000 ms timeout, so the int.Parse
+                    // in UpdatePingLatencySafe cannot overflow.
+                    long currentLatency = pingResult ? Math.Max(pingReply.RoundtripTime, 1) : 0;
                     UpdatePingLatencySafe(currentLatency.ToString(), deviceIndex);
                     Thread.Sleep(pingInterval);
                 }
@@ -723,6 +730,22 @@ namespace AgentApp
             log.Debug("Memory: " + memory);
 
             setManager.SetOperatingSystemInfo(os, osVer, memory);
+        }
+        private void ReadProcessorInfo()
+        {
+            log.Debug("Processor: " + Environment.ProcessorCount + " logical processors, " + (Environment.Is64BitOperatingSystem ? "64-bit" : "32-bit"));
+        }
+        private string GetOperatingSystemInfo()
+        {
+            return new Microsoft.VisualBasic.Devices.ComputerInfo().OSFullName;
+        }
+        private string GetOSVersion()
+        {
+            return Environment.OSVersion.VersionString;
+        }
+        private ulong GetTotalPhysicalMemory()
+        {
+            return new Microsoft.VisualBasic.Devices.ComputerInfo().TotalPhysicalMemory;
         }
         /// <summary>
         /// Uses the largest unit the value strictly exceeds and prints up to two decimals. Example:
@@ -1646,6 +1669,12 @@ namespace AgentApp
             else
             {
                 this.setManager.SetCurrentLoggedinEmail(null);
+                // Stops the ping threads and removes the device panels and items, so that the
+                // next login builds them once.
+                cts.Cancel();
+                cts = new CancellationTokenSource();
+                displayPanel.Controls.Clear();
+                viewMenuItem.DropDownItems.Clear();
                 menuItemLogin.Enabled = true;
                 MessageBox.Show("Logged out successful!", "Logged out", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }

@@ -16,7 +16,9 @@ namespace AgentApp
             // with the windows it opens.
             SettingsManager setManager = new SettingsManager();
             // These settings must be applied before the first window is created.
+#if NETCOREAPP
             Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new MainForm(setManager));
