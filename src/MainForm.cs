@@ -1623,6 +1623,7 @@ namespace AgentApp
                 Text = "Account Login"
             };
             newForm.ShowDialog();
+            newForm.Dispose();
         }
         /// <summary>
         /// Needs a logged-in user and at least one registered device before the dialog opens.
@@ -1647,6 +1648,7 @@ namespace AgentApp
                         Text = "Registered Devices for Tenant"
                     };
                     newForm.ShowDialog();
+                    newForm.Dispose();
                 }
             }
         }
@@ -1658,6 +1660,7 @@ namespace AgentApp
                 Text = "Application Settings"
             };
             newForm.ShowDialog();
+            newForm.Dispose();
         }
         private void FileMenuLogoutClicked()
         {
@@ -1691,6 +1694,7 @@ namespace AgentApp
                 StartPosition = FormStartPosition.CenterParent
             };
             newForm.ShowDialog();
+            newForm.Dispose();
         }
         public void FileMenuLoginEnable(bool status)
         {

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
@@ -22,7 +21,7 @@ namespace AgentApp.Tests
     /// runs the agent's own Program.Main on a UI thread. The tests drive the one main window
     /// through Invoke.
     /// </summary>
-    public class AgentFixture : IDisposable
+    public class AgentFixture
     {
         public const string Email = "admin@example.com";
         public const string Password = "agent-demo";
@@ -30,8 +29,6 @@ namespace AgentApp.Tests
         public readonly int SyslogPort;
         public readonly MainForm Form;
         public readonly UserLogin LoginAtStart;
-        /// <summary>Every dialog seen, disposed at the end: Mono's finalizers fail on them.</summary>
-        private readonly List<Form> dialogs = new List<Form>();
 
         public AgentFixture()
         {
@@ -55,11 +52,6 @@ namespace AgentApp.Tests
             ui.Start();
             Form = WaitFor(() => Application.OpenForms.OfType<MainForm>().FirstOrDefault(f => f.IsHandleCreated));
             LoginAtStart = WaitForOpen<UserLogin>();
-        }
-
-        public void Dispose()
-        {
-            OnUi(() => { dialogs.Reverse(); dialogs.ForEach(f => f.Dispose()); return 0; });
         }
 
         /// <summary>The value in the config file now; ConfigurationManager.AppSettings keeps the first.</summary>
@@ -101,9 +93,7 @@ namespace AgentApp.Tests
 
         public T WaitForOpen<T>(Func<T, bool> match = null) where T : Form
         {
-            T form = WaitFor(() => OnUi(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && (match == null || match(f)))));
-            dialogs.Add(form);
-            return form;
+            return WaitFor(() => OnUi(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && (match == null || match(f)))));
         }
 
         /// <summary>Closes the message box with this caption, which must open.</summary>
@@ -152,7 +142,6 @@ namespace AgentApp.Tests
                 Click(MenuItem("Application", "Login"));
                 dialog = WaitForOpen<UserLogin>();
             }
-            dialogs.Add(dialog);
             OnUi(() =>
             {
                 Find<TextBox>(t => t.Name == "txtEmail", dialog).Text = email;
