@@ -6,7 +6,7 @@ using System.Drawing;
 
 namespace System.Windows.Forms.DataVisualization.Charting
 {
-    public enum ChartValueType { Auto, Double, Int32 }
+    public enum ChartValueType { Auto, Int32 }
 
     public class Chart : Control
     {
