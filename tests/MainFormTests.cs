@@ -147,7 +147,7 @@ namespace AgentApp.Tests
             agent.OnUi(() => port.Text = "6514");
             agent.Click(save);
             agent.DismissMessage("Settings");
-            Assert.False(agent.OnUi(() => dialog.Visible));
+            AgentFixture.WaitFor(() => agent.OnUi(() => !dialog.Visible));
             try
             {
                 Assert.Equal("6514", AgentFixture.ConfigFileValue("SyslogPort"));
