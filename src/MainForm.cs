@@ -514,6 +514,8 @@ namespace AgentApp
             tip.ToolTipIcon = ToolTipIcon.Info;
             tip.ToolTipTitle = "ICMP Settings";
             tip.SetToolTip(latencyCharts[deviceIndex], "Device name: " + deviceName + "\n" + "Ping probe interval: " + pingInterval.ToString() + " seconds.");
+            // Released with its chart when a reload disposes the old panels.
+            latencyCharts[deviceIndex].Disposed += (sender, e) => tip.Dispose();
 
             displayPanel.Controls.Add(panel);
 
@@ -534,6 +536,8 @@ namespace AgentApp
             int consecutiveFailures = 0;
             int consecutiveSuccess = 0;
             bool pingResult = false;
+            // Local, so that each device's thread reads its own reply.
+            PingReply pingReply = null;
             // Starts true so the first streak of successes reports an up event ("1"). After that,
             // up and down events alternate: each is sent only if the state flipped since the
             // previous one.
@@ -649,7 +653,10 @@ namespace AgentApp
                     // drawn as 1 ms. Replies are bounded by the 2000 ms timeout, so the int.Parse
                     // in UpdatePingLatencySafe cannot overflow.
                     long currentLatency = pingResult ? Math.Max(pingReply.RoundtripTime, 1) : 0;
-                    UpdatePingLatencySafe(currentLatency.ToString(), deviceIndex);
+                    // The token is read on the UI thread, where a reload or logout cancels it
+                    // before the per-device arrays are replaced, so a cancelled thread never
+                    // indexes the new ones.
+                    this.Invoke(new Action(() => { if (!token.IsCancellationRequested) UpdatePingLatencySafe(currentLatency.ToString(), deviceIndex); }));
                     Thread.Sleep(pingInterval);
                 }
             }
@@ -657,8 +664,8 @@ namespace AgentApp
         }
 
         /// <summary>
-        /// Called from ping threads. Invoke is synchronous, so the ping thread waits until the
-        /// chart has been updated on the thread that created it.
+        /// Run for the ping threads through their Invoke, which is synchronous, so the ping thread
+        /// waits until the chart has been updated on the thread that created it.
         /// </summary>
         private void UpdatePingLatencySafe(string latency, int deviceIndex)
         {
@@ -797,6 +804,7 @@ namespace AgentApp
                 {
                     Byte[] receivedBytes = udpClient.Receive(ref remoteEndPoint);
                     string syslog = Encoding.ASCII.GetString(receivedBytes);
+                    syslogEventId = -1;
 
                     // Packets that arrive while no one is logged in are read and discarded, not
                     // buffered.
@@ -819,9 +827,9 @@ namespace AgentApp
                                 string logId = ParseSophosLogId(syslog, eventKeyWord);
                                 // Sophos IDs keep only the last five characters, without leading
                                 // zeros. Example: log_id=010101600001 gives "00001", then 1. A
-                                // tail of all zeros trims to empty and leaves syslogEventId as it
-                                // was. The "error" string from ParseSophosLogId fails TryParse and
-                                // gives -1.
+                                // tail of all zeros trims to empty and leaves syslogEventId at -1,
+                                // so the message is dropped. The "error" string from
+                                // ParseSophosLogId fails TryParse and gives -1.
                                 string lastFiveChars = TakeLastChars(logId, 5).TrimStart('0');
                                 if (!string.IsNullOrEmpty(lastFiveChars))
                                 {
@@ -900,6 +908,7 @@ namespace AgentApp
                         if (setManager.GetCurrentLoggedinEmail() != null)
                         {
                             string syslogMessage = messageQueue.Dequeue();
+                            syslogEventId = -1;
                             // Every entry comes from WriteToBuffer, so the first '#' always
                             // separates the sender address from the syslog text.
                             int delimiterIndex = syslogMessage.IndexOf(delimiterIpSyslog);
@@ -955,6 +964,12 @@ namespace AgentApp
                                 }
                             }
                         }
+                        else
+                        {
+                            // Entries still buffered at logout are dropped, as the listener
+                            // drops packets that arrive while no one is logged in.
+                            messageQueue.Dequeue();
+                        }
                     }
                 }
                 finally
@@ -972,10 +987,11 @@ namespace AgentApp
         }
         private void UpdateGridSafe(int deviceIndex, string syslogData)
         {
-            if (dataGridView[deviceIndex].InvokeRequired)
+            // The form, not the grid, is asked: a reload may be replacing the grid array meanwhile.
+            if (this.InvokeRequired)
             {
                 safeCallDelegatesGridView d = new safeCallDelegatesGridView(UpdateGridSafe);
-                dataGridView[deviceIndex].Invoke(d, new object[] { deviceIndex, syslogData });
+                this.Invoke(d, new object[] { deviceIndex, syslogData });
             }
             else
             {
@@ -1495,13 +1511,15 @@ namespace AgentApp
             }
             else
             {
-                // Old menu items are removed using the previous numberOfDevices and menuItem
-                // array. This has to happen before InitializeViewMenusDynamicComponents below
-                // reallocates both.
+                // Old menu items and panels are removed and disposed using the previous
+                // numberOfDevices and arrays. This has to happen before
+                // InitializeViewMenusDynamicComponents below reallocates them.
                 displayPanel.Controls.Clear();
                 for (int i = 0; i < numberOfDevices; i++)
                 {
                     this.viewMenuItem.DropDownItems.Remove(menuItem[i]);
+                    menuItem[i].Dispose();
+                    panels[i].Dispose();
                 }
 
                 tenantSettings = setManager.GetTenantSettings();
@@ -1545,7 +1563,7 @@ namespace AgentApp
                 {
                     log.Error(ex.Message, ex);
                     // Handle any exceptions that occurred during the ping process
-                    lowerLeftLabel.Text = "Internet Connection: Down";
+                    UpdateLowerLeftLabelSafe("Internet Connection: Down", Color.Red);
                 }
                 Thread.Sleep(pingGoogleInterval);
             }
