@@ -32,7 +32,7 @@ namespace AgentApp
         /// holding mutex.
         /// </summary>
         private static Queue<String> messageQueue = new Queue<String>();
-        private delegate void safeCallDelegatePingLatency(string text, int deviceIndex);
+        private delegate void safeCallDelegatePingLatency(string text, int deviceIndex, CancellationToken token);
         private delegate void safeCallDelegatesClearPanels();
         private delegate void safeCallDelegatesGridView(int index, string text);
         private delegate void safeCallDelegatesLowerRightLabel(string text, Color color);
@@ -653,10 +653,7 @@ namespace AgentApp
                     // drawn as 1 ms. Replies are bounded by the 2000 ms timeout, so the int.Parse
                     // in UpdatePingLatencySafe cannot overflow.
                     long currentLatency = pingResult ? Math.Max(pingReply.RoundtripTime, 1) : 0;
-                    // The token is read on the UI thread, where a reload or logout cancels it
-                    // before the per-device arrays are replaced, so a cancelled thread never
-                    // indexes the new ones.
-                    this.Invoke(new Action(() => { if (!token.IsCancellationRequested) UpdatePingLatencySafe(currentLatency.ToString(), deviceIndex); }));
+                    UpdatePingLatencySafe(currentLatency.ToString(), deviceIndex, token);
                     Thread.Sleep(pingInterval);
                 }
             }
@@ -664,19 +661,21 @@ namespace AgentApp
         }
 
         /// <summary>
-        /// Run for the ping threads through their Invoke, which is synchronous, so the ping thread
-        /// waits until the chart has been updated on the thread that created it.
+        /// Called from ping threads. Invoke is synchronous, so the ping thread waits until the
+        /// chart has been updated on the thread that created it. The form, not the chart, is
+        /// asked, and the token is read on that thread: a reload or logout cancels it before the
+        /// per-device arrays are replaced, so a cancelled thread never indexes the new ones.
         /// </summary>
-        private void UpdatePingLatencySafe(string latency, int deviceIndex)
+        private void UpdatePingLatencySafe(string latency, int deviceIndex, CancellationToken token)
         {
             // InvokeRequired required compares the thread ID of the calling thread to the thread ID of the creating thread.
             // If these threads are different, it returns true.
-            if (latencyCharts[deviceIndex].InvokeRequired)
+            if (this.InvokeRequired)
             {
                 safeCallDelegatePingLatency d = new safeCallDelegatePingLatency(UpdatePingLatencySafe);
-                latencyCharts[deviceIndex].Invoke(d, new object[] { latency, deviceIndex });
+                this.Invoke(d, new object[] { latency, deviceIndex, token });
             }
-            else
+            else if (!token.IsCancellationRequested)
             {
                 UpdatePingLatency(int.Parse(latency), deviceIndex);
                 latencyCharts[deviceIndex].Invalidate();
