@@ -270,7 +270,7 @@ namespace AgentApp
             ToolStripMenuItem helpInfo = new System.Windows.Forms.ToolStripMenuItem();
             helpInfo.Name = "info";
             helpInfo.Text = "Info";
-            helpInfo.Click += (e, sender) => HelpMenuLoginClicked();
+            helpInfo.Click += (sender, e) => HelpMenuInfoClicked();
             helpMenuItem.DropDownItems.Add(helpInfo);
 
             this.ResumeLayout(false);
@@ -1704,7 +1704,7 @@ namespace AgentApp
             // Close the form
             this.Close();
         }
-        private void HelpMenuLoginClicked()
+        private void HelpMenuInfoClicked()
         {
             HelpAbout newForm = new HelpAbout(this.setManager)
             {
