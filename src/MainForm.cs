@@ -841,10 +841,10 @@ namespace AgentApp
                                 // Forti IDs keep the last six characters. Example:
                                 // logid="0100032001" yields 0100032001, whose last six characters
                                 // are "032001", giving 32001.
-                                string lastFiveChars = TakeLastChars(logId, 6).TrimStart('0');
-                                if (!string.IsNullOrEmpty(lastFiveChars))
+                                string lastSixChars = TakeLastChars(logId, 6).TrimStart('0');
+                                if (!string.IsNullOrEmpty(lastSixChars))
                                 {
-                                    syslogEventId = int.TryParse(lastFiveChars, out int parsedEventId) ? parsedEventId : -1;
+                                    syslogEventId = int.TryParse(lastSixChars, out int parsedEventId) ? parsedEventId : -1;
                                 }
                             }
                         }
@@ -938,10 +938,10 @@ namespace AgentApp
                             else if (commType == "SYSLOG_FORTI_FW")
                             {
                                 string logId = ParseFortiLogId(syslog, eventKeyWord);
-                                string lastFiveChars = TakeLastChars(logId, 6).TrimStart('0');
-                                if (!string.IsNullOrEmpty(lastFiveChars))
+                                string lastSixChars = TakeLastChars(logId, 6).TrimStart('0');
+                                if (!string.IsNullOrEmpty(lastSixChars))
                                 {
-                                    syslogEventId = int.TryParse(lastFiveChars, out int parsedEventId) ? parsedEventId : -1;
+                                    syslogEventId = int.TryParse(lastSixChars, out int parsedEventId) ? parsedEventId : -1;
                                 }
                                 syslogEventUserMessage = ExtractEventMessage(syslog);
                             }
