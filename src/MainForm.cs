@@ -134,8 +134,7 @@ namespace AgentApp
         private void InitializeCommTypeEventKeyWordPair()
         {
             // Each value is the field prefix in which that firewall type carries its event ID.
-            // Keys must match what GetCommTypeSyslog returns. ParseSonicEventId assumes its
-            // keyword is two characters long.
+            // Keys must match what GetCommTypeSyslog returns.
             commTypeEventKeyWordPair.Add("SYSLOG_SONIC_FW", "m=");
             commTypeEventKeyWordPair.Add("SYSLOG_FORTI_FW", "logid=");
             commTypeEventKeyWordPair.Add("SYSLOG_SOPHOS_FW", "log_id=");
@@ -1174,9 +1173,7 @@ namespace AgentApp
             int startIndex = syslog.IndexOf(eventKeyWord);
             if (startIndex != -1)
             {
-                // Skips the two characters of "m=". A keyword of any other length needs this
-                // offset changed.
-                startIndex += 2;
+                startIndex += eventKeyWord.Length;
                 string eventId = syslog.Substring(startIndex);
                 // A value at the end of the message has no following space and runs to the end of
                 // the string.
