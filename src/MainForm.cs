@@ -582,7 +582,7 @@ namespace AgentApp
                 // CustomLabels.Add(from, to, text) centres the text between the two positions. A
                 // range of 0 to customIndex × 10 therefore places it at x = customIndex × 5, the
                 // start of its segment.
-                latencyCharts[deviceIndex].ChartAreas[0].Axes[0].CustomLabels.Add(0, customIndex * 2 * indexPerSegments, timeString.ToString());
+                latencyCharts[deviceIndex].ChartAreas[0].Axes[0].CustomLabels.Add(0, customIndex * 2 * indexPerSegments, timeString);
             }
 
             // Checked once, before the loop. An inactive device still gets its empty chart and
@@ -624,7 +624,7 @@ namespace AgentApp
                             // Call server API - (i) when latency event found and missed event (before) has occured  (ii) when latency event found and missed event (before) not occurred                            
                             if (missedEventLogged && setManager.IsRegisteredICMPdeviceEnabled(deviceIP))
                             {
-                                var resp = setManager.ServerEventAPI("ICMP_PING", deviceIP, setManager.GetDeviceId(deviceIndex), "1", setManager.GetUTCTime(), ""); //HttpResponseMessage 
+                                setManager.ServerEventAPI("ICMP_PING", deviceIP, setManager.GetDeviceId(deviceIndex), "1", setManager.GetUTCTime(), "");
                             }
                             missedEventLogged = false;
                             consecutiveSuccess = 0;
@@ -642,7 +642,7 @@ namespace AgentApp
                             // Call server API - (i) when latency event NOT found and missed event (before) has NOT occurred  (ii) when latency event NOT found and missed event (before) occurred
                             if (!missedEventLogged && setManager.IsRegisteredICMPdeviceEnabled(deviceIP))
                             {
-                                var resp = setManager.ServerEventAPI("ICMP_PING", deviceIP, setManager.GetDeviceId(deviceIndex), "0", setManager.GetUTCTime(), ""); //HttpResponseMessage 
+                                setManager.ServerEventAPI("ICMP_PING", deviceIP, setManager.GetDeviceId(deviceIndex), "0", setManager.GetUTCTime(), "");
                             }
                             missedEventLogged = true;
                             consecutiveFailures = 0;
@@ -725,7 +725,6 @@ namespace AgentApp
             string osVer = "";
             string memory = "";
 
-            OperatingSystem osv = Environment.OSVersion;
             os = GetOperatingSystemInfo();
             osVer = GetOSVersion();
             memory = FormatBytes(GetTotalPhysicalMemory());
@@ -766,7 +765,7 @@ namespace AgentApp
             {
                 if (bytes > unit)
                 {
-                    return string.Format("{0:##.##} {1}", decimal.Divide((decimal)bytes, (decimal)unit), s);
+                    return string.Format("{0:##.##} {1}", decimal.Divide(bytes, unit), s);
                 }
                 unit /= 1024;
             }
