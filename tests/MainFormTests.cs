@@ -8,8 +8,8 @@ using Xunit;
 namespace AgentApp.Tests
 {
     /// <summary>
-    /// One test a job, through the main window that Program.Main opened, against the portal
-    /// stand-in.
+    /// One test for each thing the agent does, through the main window that Program.Main opened,
+    /// against the portal stand-in.
     /// </summary>
     [Collection("agent")]
     public class MainFormTests

@@ -4,8 +4,8 @@ using Xunit;
 namespace AgentApp.Tests
 {
     /// <summary>
-    /// The rules that the syslog and heartbeat jobs rest on, through a SettingsManager of their
-    /// own against the portal stand-in.
+    /// The rules that syslog and ping monitoring and the heartbeat rest on, through a
+    /// SettingsManager of their own against the portal stand-in.
     /// </summary>
     [Collection("agent")]
     public class SettingsManagerTests
