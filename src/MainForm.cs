@@ -587,7 +587,7 @@ namespace AgentApp
 
             // Checked once, before the loop. An inactive device still gets its empty chart and
             // labels, but its thread returns without probing.
-            if (setManager.IsRegisteredDeviceAcitve(deviceIndex))       // Check if the device thread is required to be ON (Active)
+            if (setManager.IsRegisteredDeviceActive(deviceIndex))       // Check if the device thread is required to be ON (Active)
             {
                 while (!token.IsCancellationRequested)
                 {

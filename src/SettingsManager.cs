@@ -123,7 +123,7 @@ namespace AgentApp
             return device.enabled && device.syslogEventSetting != null && device.syslogEventSetting.events != null
                 && device.syslogEventSetting.events.Any(e => e.enabled && int.TryParse(e.eventId, out int id) && id == eventId);
         }
-        public bool IsRegisteredDeviceAcitve(int deviceIndex)
+        public bool IsRegisteredDeviceActive(int deviceIndex)
         {
             return tenantSettings.devices[deviceIndex].enabled;
         }
