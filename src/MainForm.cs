@@ -75,7 +75,6 @@ namespace AgentApp
         private Thread udpReaderThread;
         private Thread clientHeartbeatThread;
 
-        private PingReply pingReply;
         private Chart[] latencyCharts;
         private ChartArea[] chartAreas;
         private Series[] serieses;
